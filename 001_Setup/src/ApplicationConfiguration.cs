@@ -5,6 +5,6 @@ internal static class ApplicationConfiguration
         // Must run before any form is created.
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+        // SetHighDpiMode(SystemAware) exists only on .NET Core; net48 keeps its default DPI mode.
     }
 }

@@ -96,6 +96,23 @@ public sealed record ShortcutDefinition(
 public static class StartMenuShortcutPlan
 {
     /// <summary>
+    /// The app, CLI and uninstall shortcuts; the uninstall one runs the installed installer with
+    /// --uninstall.
+    /// </summary>
+    public static IReadOnlyList<ShortcutDefinition> Create()
+    {
+        var directory = InstallPaths.PerUserInstallDirectory();
+        return
+        [
+            new(InstallPaths.StartMenuAppShortcutPath(), InstallPaths.InstalledExecutablePath(), "", directory, InstallPaths.AppName),
+            new(InstallPaths.StartMenuCliShortcutPath(), InstallPaths.InstalledCliExecutablePath(), "", directory, InstallPaths.AppName + " CLI"),
+            new(InstallPaths.StartMenuUninstallerShortcutPath(), InstallPaths.InstalledInstallerPath(), "--uninstall", directory, "Uninstall " + InstallPaths.AppName),
+        ];
+    }
+
+    public static IReadOnlyList<string> ShortcutPaths() => Create().Select(shortcut => shortcut.ShortcutPath).ToList();
+
+    /// <summary>
     /// True only when the app, CLI and installer executables all exist under the install root. The
     /// marker file is not checked. The &amp;&amp; chain stops at the first missing file.
     /// </summary>

@@ -12,6 +12,45 @@ public sealed record ShellMenuLabels(
 
 public static class WindowsIntegrationPlan
 {
+    private const string ClassesKey = @"Software\Classes";
+    private const string CreateVerbKey = ClassesKey + @"\Directory\shell\LockBox.Create";
+    private const string QuickCreateVerbKey = ClassesKey + @"\Directory\shell\LockBox.QuickCreate";
+
+    /// <summary>
+    /// Per-user values for the .lbx association, its type name, icon and open command, and the
+    /// folder context-menu verbs for create and quick create, labelled in the given culture.
+    /// </summary>
+    public static IReadOnlyList<RegistryValuePlan> Create(string executablePath, string? cultureName)
+    {
+        var labels = InstallerLocalization.GetShellMenuLabels(cultureName);
+        var typeKey = ClassesKey + @"\" + InstallPaths.ContainerProgId;
+        return
+        [
+            new(ClassesKey + @"\" + InstallPaths.ContainerExtension, "", InstallPaths.ContainerProgId),
+            new(typeKey, "", labels.ContainerTypeName),
+            new(typeKey + @"\DefaultIcon", "", Quote(executablePath) + ",0"),
+            new(typeKey + @"\shell\open", "", labels.OpenContainer),
+            new(typeKey + @"\shell\open\command", "", Command(executablePath, "%1")),
+            new(CreateVerbKey, "", labels.CreateEncryptedContainer),
+            new(CreateVerbKey, "Icon", Quote(executablePath) + ",0"),
+            new(CreateVerbKey + @"\command", "", Command(executablePath, "--create", "%1")),
+            new(QuickCreateVerbKey, "", labels.QuickCreateEncryptedContainer),
+            new(QuickCreateVerbKey, "Icon", Quote(executablePath) + ",0"),
+            new(QuickCreateVerbKey + @"\command", "", Command(executablePath, "--quick-create", "%1")),
+        ];
+    }
+
+    /// <summary>
+    /// Every subtree that Create writes, removed whole on uninstall.
+    /// </summary>
+    public static IReadOnlyList<string> RegistrySubtreesToRemove() =>
+    [
+        ClassesKey + @"\" + InstallPaths.ContainerExtension,
+        ClassesKey + @"\" + InstallPaths.ContainerProgId,
+        CreateVerbKey,
+        QuickCreateVerbKey,
+    ];
+
     /// <summary>
     /// Builds one command line in which every part is quoted, the executable included. For example,
     /// "C:\A B\LockBox.exe" "%1" comes from appPath C:\A B\LockBox.exe and argument %1. Parts are
@@ -27,7 +66,7 @@ public static class WindowsIntegrationPlan
     /// "".
     /// </summary>
     public static string Quote(string value)
-        => "\"" + value.Replace("\"", "\\\"", StringComparison.Ordinal) + "\"";
+        => "\"" + value.Replace("\"", "\\\"") + "\"";
 }
 
 public static class InstallerLocalization
@@ -82,6 +121,34 @@ public static class InstallerLocalization
         ["zh-CN"] = new("LockBox 加密容器", "打开 LockBox 容器", "创建加密容器", "快速创建加密容器"),
         ["zh-TW"] = new("LockBox 加密容器", "開啟 LockBox 容器", "建立加密容器", "快速建立加密容器")
     };
+
+    /// <summary>
+    /// Exact culture name first, then the Chinese script and region mappings, then the neutral
+    /// language, else English.
+    /// </summary>
+    public static ShellMenuLabels GetShellMenuLabels(string? cultureName)
+    {
+        var culture = cultureName?.Trim() ?? "";
+        if (Labels.TryGetValue(culture, out var exact))
+        {
+            return exact;
+        }
+
+        if (IsSimplifiedChinese(culture))
+        {
+            return Labels["zh-CN"];
+        }
+
+        if (IsTraditionalChinese(culture))
+        {
+            return Labels["zh-TW"];
+        }
+
+        var separator = culture.IndexOf('-');
+        return separator > 0 && Labels.TryGetValue(culture.Substring(0, separator), out var neutral)
+            ? neutral
+            : Labels["en"];
+    }
 
     /// <summary>
     /// Maps zh-Hans*, zh-CN and zh-SG to simplified Chinese. Prefix matching also accepts any tag
