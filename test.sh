@@ -36,5 +36,17 @@ else
 fi
 rm -rf "$home"
 
+# The CLI suite (net10.0).
+out=$(dotnet test tests/LockBox.Cli.Tests -c Release --no-build -nologo 2>&1)
+echo "$out"
+summary=$(grep -o 'Failed: *[0-9]*, Passed: *[0-9]*' <<<"$out" | tail -1)
+if [ -n "$summary" ]; then
+  read -r fails passes < <(sed 's/[^0-9]\+/ /g' <<<"$summary")
+  passed=$((passed + passes))
+  failed=$((failed + fails))
+else
+  failed=$((failed + 1))
+fi
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]

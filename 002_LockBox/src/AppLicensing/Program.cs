@@ -22,7 +22,7 @@ internal static class Program
     /// Blocks on the async entry point so the exit code comes straight from RunAsync.
     /// </summary>
     public static int Main(string[] args) =>
-        CliProgram.RunAsync(args).GetAwaiter().GetResult();
+        CliRunner.RunAsync(args).GetAwaiter().GetResult();
 }
 internal sealed record LicenseStatus(
     LicenseEdition Edition,
@@ -54,5 +54,5 @@ internal static partial class LicenseManager
     public static bool IsAllowed(CryptoProfile profile) =>
         Current.Edition >= profile.MinimumEdition;
     private static IEnumerable<string> CandidateLicensePaths() =>
-        LicenseLocations.CandidateLicensePaths(LicenseFileName);
+        LicenseStoragePaths.CandidateLicensePaths(LicenseFileName);
 }

@@ -55,9 +55,9 @@ internal static class AppLicenseManager
     {
         var deviceId = DeviceIdService.GetDeviceId();
         if (!LicenseKeyCodec.TryReadLicenseKey(licenseKey, VendorPublicKeyPem, out var payload, out var error))
-            throw new InvalidOperationException(Loc.T(error!));
+            throw new InvalidOperationException(Localization.Translate(error!));
         if (!LicenseKeyCodec.IsForDevice(payload, deviceId))
-            throw new InvalidOperationException(Loc.T("LicenseDeviceMismatch"));
+            throw new InvalidOperationException(Localization.Translate("LicenseDeviceMismatch"));
 
         var path = SaveLicenseKey(licenseKey);
         _current = new AppLicenseStatus(payload.Edition, deviceId, path, payload, null);
@@ -86,12 +86,12 @@ internal static class AppLicenseManager
                 {
                     // Overwritten by each failing candidate, so the reported message comes from
                     // the last failure despite the name.
-                    firstError = Loc.T(error!);
+                    firstError = Localization.Translate(error!);
                     continue;
                 }
                 if (!LicenseKeyCodec.IsForDevice(payload, deviceId))
                 {
-                    firstError = Loc.T("LicenseDeviceMismatch");
+                    firstError = Localization.Translate("LicenseDeviceMismatch");
                     continue;
                 }
                 return new AppLicenseStatus(payload.Edition, deviceId, path, payload, null);
@@ -133,7 +133,7 @@ internal static class AppLicenseManager
         }
 
         // Raised only after every candidate path failed, with the last failure as inner exception.
-        throw new IOException(Loc.T("LicenseSaveFailed"), lastError);
+        throw new IOException(Localization.Translate("LicenseSaveFailed"), lastError);
     }
 
     private static IEnumerable<string> CandidateLicensePaths()

@@ -1,4 +1,4 @@
-using LockBox.App;
+using AppLicensing;
 
 using System.Runtime.InteropServices;
 using System.Text;
@@ -38,7 +38,7 @@ internal static class CliRunner
         // The console must be attached before anything writes to Console. Otherwise, on Windows,
         // output written before the streams are reset can be lost.
         CliConsole.AttachForCli();
-        Loc.Initialize();
+        Localization.Initialize();
 
         using var cancellation = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) =>
@@ -57,7 +57,7 @@ internal static class CliRunner
             // are not persisted.
             if (!string.IsNullOrWhiteSpace(command.Language))
             {
-                Loc.SetLanguage(command.Language!, persistSettings: false);
+                Localization.SetLanguage(command.Language!, persist: false);
             }
 
             // Cleanup of interrupted operations starts before any command runs. It is awaited only
@@ -65,8 +65,8 @@ internal static class CliRunner
             var recovery = OperationRecoveryService.StartBackgroundRecovery();
             if (recovery.InterruptedOperationCount > 0)
             {
-                Console.Error.WriteLine(Loc.T("InterruptedOperationTitle"));
-                Console.Error.WriteLine(Loc.T("InterruptedOperationMessage"));
+                Console.Error.WriteLine(Localization.Translate("InterruptedOperationTitle"));
+                Console.Error.WriteLine(Localization.Translate("InterruptedOperationMessage"));
                 await recovery.CleanupTask;
             }
 
@@ -339,7 +339,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
 
         if (!AppLicenseManager.Current.Policy.AllowsScheduler)
         {
-            Warn(Loc.T("LicenseRestrictionScheduler", LicenseText.EditionName(AppLicenseManager.Current.Edition)));
+            Warn(Localization.Translate("LicenseRestrictionScheduler", LicenseText.EditionName(AppLicenseManager.Current.Edition)));
             return 3;
         }
 
@@ -423,7 +423,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
     private static int RunScheduleStatus(CliScheduleCommand command)
     {
         var statePath = ResolveStateFilePath(command);
-        var status = CliSchedulerStateStore.Load(statePath);
+        var status = SnapshotStorage.Load(statePath);
 
         if (status is null)
         {
@@ -464,7 +464,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
             Console.WriteLine("No scheduled tasks.");
             // The status file is still written with an empty list, so that a later "schedule
             // status" shows no stale entries.
-            CliSchedulerStateStore.Save(statePath, []);
+            SnapshotStorage.Save(statePath, []);
             return 0;
         }
 
@@ -578,7 +578,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
         var document = ReadScript(command.Path);
         if (!string.IsNullOrWhiteSpace(document.Language))
         {
-            Loc.SetLanguage(document.Language!, persistSettings: false);
+            Localization.SetLanguage(document.Language!, persist: false);
         }
 
         if (document.Commands.Count == 0)
@@ -836,7 +836,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
     {
         try
         {
-            CliSchedulerStateStore.Save(statePath, tasks);
+            SnapshotStorage.Save(statePath, tasks);
         }
         catch (Exception ex)
         {
@@ -900,7 +900,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
 
     private static string FormatFrequency(ContainerScheduleFrequency frequency)
     {
-        return Loc.T(ContainerSchedulerService.FrequencyLocalizationKey(frequency));
+        return Localization.Translate(ContainerSchedulerService.FrequencyLocalizationKey(frequency));
     }
 
     private static string FormatOptionalDate(DateTimeOffset? value)
@@ -920,31 +920,31 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
 
         if (request.Layers.Count > policy.MaxEncryptionLayers)
         {
-            Warn(Loc.T("LicenseRestrictionLayerCount", policy.MaxEncryptionLayers, LicenseText.EditionName(policy.Edition)));
+            Warn(Localization.Translate("LicenseRestrictionLayerCount", policy.MaxEncryptionLayers, LicenseText.EditionName(policy.Edition)));
             valid = false;
         }
 
         if (request.CompressionEnabled && !policy.AllowsCompression)
         {
-            Warn(Loc.T("LicenseRestrictionCompression", LicenseText.EditionName(policy.Edition)));
+            Warn(Localization.Translate("LicenseRestrictionCompression", LicenseText.EditionName(policy.Edition)));
             valid = false;
         }
 
         if (request.PaddingBytes > 0 && !policy.AllowsCryptoPadding)
         {
-            Warn(Loc.T("LicenseRestrictionPadding", LicenseText.EditionName(policy.Edition)));
+            Warn(Localization.Translate("LicenseRestrictionPadding", LicenseText.EditionName(policy.Edition)));
             valid = false;
         }
 
         if (request.SplitPartSizeBytes > 0 && !policy.AllowsContainerSplitting)
         {
-            Warn(Loc.T("LicenseRestrictionContainerSplit", LicenseText.EditionName(policy.Edition)));
+            Warn(Localization.Translate("LicenseRestrictionContainerSplit", LicenseText.EditionName(policy.Edition)));
             valid = false;
         }
 
         if (!string.IsNullOrWhiteSpace(request.DestructionPassword) && !policy.AllowsContainerDestruction)
         {
-            Warn(Loc.T("LicenseRestrictionContainerDestruction", LicenseText.EditionName(policy.Edition)));
+            Warn(Localization.Translate("LicenseRestrictionContainerDestruction", LicenseText.EditionName(policy.Edition)));
             valid = false;
         }
 
@@ -955,7 +955,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
             // minimum.
             if (policy.Edition < profile.MinimumEdition)
             {
-                Warn(Loc.T("LicenseRestrictionAlgorithm", profile.DisplayName, LicenseText.EditionName(policy.Edition)));
+                Warn(Localization.Translate("LicenseRestrictionAlgorithm", profile.DisplayName, LicenseText.EditionName(policy.Edition)));
                 valid = false;
             }
         }

@@ -178,7 +178,7 @@ public sealed partial class ContainerSchedulerService : IDisposable
         _timer?.Dispose();
     }
 
-    private static ScheduledContainerTaskDefinition NormalizeImportedTaskForEdition(ScheduledContainerTaskDefinition definition, LockBox.Licensing.LicenseEdition licenseEdition)
+    internal static ScheduledContainerTaskDefinition NormalizeImportedTaskForEdition(ScheduledContainerTaskDefinition definition, LockBox.Licensing.LicenseEdition licenseEdition)
     {
         return new ScheduledContainerTaskDefinition
         {
