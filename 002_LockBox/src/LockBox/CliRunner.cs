@@ -83,6 +83,7 @@ internal static class CliRunner
                 CliCommandKind.Schedule => await RunScheduleAsync((CliScheduleCommand)command, cancellation.Token),
                 CliCommandKind.Create => await RunCreateAsync((CliCreateCommand)command, cancellation.Token),
                 CliCommandKind.Open => await RunOpenAsync((CliOpenCommand)command, cancellation.Token),
+                CliCommandKind.Verify => await RunVerifyAsync((CliOpenCommand)command, cancellation.Token),
                 CliCommandKind.Script => await RunScriptAsync((CliScriptCommand)command, cancellation.Token),
                 _ => PrintHelp(),
             };
@@ -132,6 +133,7 @@ Commands:
   keygen                     Generate random layer keys.
   create                     Create an encrypted .lbx container.
   open                       Extract an encrypted .lbx container.
+  verify                     Check that a container opens with the given passwords, without writing files.
   schedule                   Manage and run scheduled container tasks. Max only.
   script                     Run a JSON automation script.
 
@@ -180,12 +182,18 @@ Create options:
   --destruction-password-file <path>
                              Read the destruction password from a UTF-8 text file.
   --delete-source             Delete the source folder only after a successful container creation.
+  --verify-after-create       Verify the new container before reporting success.
+  --random-keys               Generate a random key for each --algorithm layer; needs --keys-archive.
+  --keys-archive <file>       Write the random layer keys to this encrypted archive and print its password.
 
 Open options:
   --container, -c <file>      Existing .lbx container. For split containers, keep .lbx1, .lbx2... beside it.
   --output, -o <folder>       Extraction folder.
   --master/--master-env/...   Master password source.
   --key/--key-env/--key-file  Layer keys in original encryption order.
+  --keys-archive <file>       Read the layer keys from a key archive written by create --random-keys.
+  --keys-archive-password[-env|-file] <value>
+                             Password of the key archive, as printed by create.
 
 Scheduler commands:
   schedule add                Add a task to an encrypted .lbxjobs task file. Max only.
@@ -534,12 +542,35 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
         // Script steps set SuppressProgress, so automation logs get no percentage lines even when
         // the step is not quiet.
         var progress = command.Quiet || command.SuppressProgress ? null : new CliProgress();
-        var elapsed = await LockBoxContainerService.CreateContainerAsync(request, progress, cancellationToken);
+        // The key archive is written first, so the random keys are never lost, and removed again
+        // when the container could not be created.
+        var keysArchive = request.UseRandomLayerKeys ? LockBoxContainerService.CreateKeyArchive(request.KeySetId, request.Layers.Select(layer => layer.Key).ToList()) : null;
+        if (keysArchive is not null)
+        {
+            File.WriteAllBytes(command.KeysArchivePath!, keysArchive.EncryptedBytes);
+        }
+
+        TimeSpan elapsed;
+        try
+        {
+            elapsed = await LockBoxContainerService.CreateContainerAsync(request, progress, cancellationToken);
+        }
+        catch when (keysArchive is not null)
+        {
+            File.Delete(command.KeysArchivePath!);
+            throw;
+        }
 
         if (!command.Quiet)
         {
             Console.WriteLine("Created: " + request.OutputContainerPath);
             Console.WriteLine("Elapsed: " + FormatElapsed(elapsed));
+        }
+
+        if (keysArchive is not null)
+        {
+            Console.WriteLine("Keys archive: " + command.KeysArchivePath);
+            Console.WriteLine("Keys archive password: " + keysArchive.Password);
         }
 
         return 0;
@@ -559,6 +590,32 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
             Console.WriteLine("Elapsed: " + FormatElapsed(elapsed));
         }
 
+        return 0;
+    }
+
+    private static async Task<int> RunVerifyAsync(CliOpenCommand command, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(command.ContainerPath))
+        {
+            throw new CliParseException("--container is required.");
+        }
+
+        if (command.MasterPassword is null)
+        {
+            throw new CliParseException("--master, --master-env, or --master-file is required.");
+        }
+
+        var request = new VerifyContainerRequest
+        {
+            ContainerPath = command.ContainerPath,
+            MasterPassword = ResolveSecret(command.MasterPassword, "master password"),
+            LayerKeysInOriginalOrder = ResolveLayerKeys(command),
+        };
+
+        PrintEdition(command.Quiet);
+        var progress = command.Quiet || command.SuppressProgress ? null : new CliProgress();
+        var result = await LockBoxContainerService.VerifyContainerAsync(request, progress, cancellationToken);
+        Console.WriteLine(result.ToDisplayText());
         return 0;
     }
 
@@ -678,14 +735,21 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
                 {
                     Index = index + 1,
                     AlgorithmId = layer.AlgorithmId,
-                    Key = ResolveSecret(layer.Key, $"key for layer {index + 1}"),
+                    Key = layer.Key.Kind == CliSecretSourceKind.Random
+                        ? LockBoxContainerService.GenerateKey()
+                        : ResolveSecret(layer.Key, $"key for layer {index + 1}"),
                 })
                 .ToList(),
             CompressionEnabled = command.CompressionEnabled,
             PaddingBytes = command.PaddingBytes,
             SplitPartSizeBytes = command.SplitPartSizeBytes,
             DestructionPassword = command.DestructionPassword is null ? null : ResolveSecret(command.DestructionPassword, "destruction password"),
-            DeleteSourceFolderAfterSuccess = command.DeleteSourceFolderAfterSuccess,
+            // With random keys the source is never deleted: asking for it verifies the new
+            // container instead.
+            DeleteSourceFolderAfterSuccess = !command.UseRandomLayerKeys && command.DeleteSourceFolderAfterSuccess,
+            VerifyAfterCreate = command.VerifyAfterCreate || command.UseRandomLayerKeys && command.DeleteSourceFolderAfterSuccess,
+            UseRandomLayerKeys = command.UseRandomLayerKeys,
+            KeySetId = command.UseRandomLayerKeys ? Guid.NewGuid() : Guid.Empty,
             LicenseEdition = AppLicenseManager.Current.Edition,
         };
     }
@@ -716,10 +780,33 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
             ContainerPath = command.ContainerPath,
             OutputFolderPath = command.OutputFolderPath,
             MasterPassword = ResolveSecret(command.MasterPassword, "master password"),
-            LayerKeysInOriginalOrder = command.LayerKeys
-                .Select((source, index) => ResolveSecret(source, $"key for layer {index + 1}"))
-                .ToList(),
+            LayerKeysInOriginalOrder = ResolveLayerKeys(command),
         };
+    }
+
+    /// <summary>
+    /// The layer keys come from the key archive when one is given, else from the key options.
+    /// </summary>
+    private static IReadOnlyList<string> ResolveLayerKeys(CliOpenCommand command)
+    {
+        if (command.KeysArchivePath is null)
+        {
+            return command.LayerKeys
+                .Select((source, index) => ResolveSecret(source, $"key for layer {index + 1}"))
+                .ToList();
+        }
+
+        if (command.KeysArchivePassword is null)
+        {
+            throw new CliParseException("--keys-archive-password, --keys-archive-password-env, or --keys-archive-password-file is required with --keys-archive.");
+        }
+
+        if (!File.Exists(command.KeysArchivePath))
+        {
+            throw new CliParseException("Key archive does not exist: " + command.KeysArchivePath);
+        }
+
+        return LockBoxContainerService.ReadKeyArchive(File.ReadAllBytes(command.KeysArchivePath), ResolveSecret(command.KeysArchivePassword, "key archive password"));
     }
 
     /// <summary>
@@ -750,6 +837,7 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
             SplitPartSizeBytes = command.SplitPartSizeBytes,
             DestructionPassword = command.DestructionPassword,
             DeleteSourceFolderAfterSuccess = false,
+            VerifyAfterCreate = command.VerifyAfterCreate,
         };
         createCommand.Layers.AddRange(command.Layers);
 

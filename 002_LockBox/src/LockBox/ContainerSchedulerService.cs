@@ -190,7 +190,7 @@ public sealed partial class ContainerSchedulerService : IDisposable
         };
     }
 
-    private static void ValidateCreateRequest(CreateContainerRequest request)
+    internal static void ValidateCreateRequest(CreateContainerRequest request)
     {
         LockBoxContainerService.ValidateFolderForCreate(request.SourceFolderPath);
 

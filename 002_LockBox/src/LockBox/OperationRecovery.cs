@@ -42,7 +42,7 @@ internal static class OperationRecoveryService
     /// Journals live under the user's local application data.
     /// </summary>
     public static string JournalDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LockBox", "Recovery");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LockBox", "Recovery");
 
     /// <summary>
     /// Finds the journals of operations whose process no longer runs and rolls them back on a
