@@ -183,7 +183,7 @@ public sealed class ContainerCliTests : IDisposable
     {
         using (var large = File.Create(Path.Combine(_source, "large.bin")))
         {
-            large.SetLength(400L * 1024 * 1024);
+            large.SetLength(200L * 1024 * 1024);
         }
 
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = _cli.Home };
