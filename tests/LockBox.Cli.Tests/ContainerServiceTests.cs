@@ -93,16 +93,16 @@ public sealed class ContainerServiceTests : IDisposable
             var nonce = RandomNumberGenerator.GetBytes(LockBoxCrypto.NonceBytes(profile));
             var (material, _) = LockBoxCrypto.DeriveLayerKey(profile, "layer key", salt, 1000);
             using var encrypted = new MemoryStream();
-            LockBoxCrypto.TransformLayer(profile, material, nonce, true, new MemoryStream(plain), plain.Length, encrypted, null, CancellationToken.None);
+            LockBoxCrypto.TransformLayer(profile, material, nonce, true, new MemoryStream(plain), plain.Length, encrypted, CancellationToken.None);
             var cipher = encrypted.ToArray();
 
             using var decrypted = new MemoryStream();
-            LockBoxCrypto.TransformLayer(profile, material, nonce, false, new MemoryStream(cipher), cipher.Length, decrypted, null, CancellationToken.None);
+            LockBoxCrypto.TransformLayer(profile, material, nonce, false, new MemoryStream(cipher), cipher.Length, decrypted, CancellationToken.None);
             Assert.True(plain.AsSpan().SequenceEqual(decrypted.ToArray()), profile.Id);
             Assert.False(cipher.AsSpan(0, 1000).SequenceEqual(plain.AsSpan(0, 1000)), profile.Id);
 
             cipher[cipher.Length / 3] ^= 1;
-            Assert.Throws<CryptographicException>(() => LockBoxCrypto.TransformLayer(profile, material, nonce, false, new MemoryStream(cipher), cipher.Length, Stream.Null, null, CancellationToken.None));
+            Assert.Throws<CryptographicException>(() => LockBoxCrypto.TransformLayer(profile, material, nonce, false, new MemoryStream(cipher), cipher.Length, Stream.Null, CancellationToken.None));
         }
     }
 

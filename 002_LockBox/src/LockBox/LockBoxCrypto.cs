@@ -102,7 +102,7 @@ public static class LockBoxCrypto
     /// kinds carry their own tag; the others are encrypt-then-MAC with an HMAC over nonce and
     /// ciphertext appended. A wrong tag throws CryptographicException.
     /// </summary>
-    public static void TransformLayer(CryptoProfile profile, byte[] material, byte[] nonce, bool encrypt, Stream input, long length, Stream output, Action<long>? progress, CancellationToken cancellationToken)
+    public static void TransformLayer(CryptoProfile profile, byte[] material, byte[] nonce, bool encrypt, Stream input, long length, Stream output, CancellationToken cancellationToken)
     {
         var (cipher, keyBytes, _) = NewCipher(profile);
         var key = new KeyParameter(material, 0, keyBytes);
@@ -156,7 +156,6 @@ public static class LockBoxCrypto
 
                 output.Write(result, 0, written);
                 remaining -= read;
-                progress?.Invoke(read);
             }
 
             var last = cipher.DoFinal(result, 0);
