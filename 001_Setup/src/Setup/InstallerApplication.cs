@@ -282,7 +282,8 @@ internal static partial class Installation
     }
 
     /// <summary>
-    /// Returns false only when a delete throws; a file that is already gone counts as removed.
+    /// Returns false only when a delete throws; a file that is already gone counts as removed, and
+    /// the running installer's own file counts as removed once its delete is handed on.
     /// </summary>
     private static bool DeleteFile(string path, System.Collections.Generic.List<string> messages, LockBox.Installer.Core.InstallerUiText text)
     {
@@ -290,7 +291,30 @@ internal static partial class Installation
         {
             if (System.IO.File.Exists(path))
             {
-                System.IO.File.Delete(path);
+                try
+                {
+                    System.IO.File.Delete(path);
+                }
+                catch (System.UnauthorizedAccessException) when (System.String.Equals(
+                    System.IO.Path.GetFullPath(path),
+                    System.IO.Path.GetFullPath(System.Windows.Forms.Application.ExecutablePath),
+                    System.StringComparison.OrdinalIgnoreCase))
+                {
+                    // Windows locks the running installer's own file, so PowerShell deletes it
+                    // once this process has exited.
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                        "powershell.exe",
+                        "-NoProfile -NonInteractive -Command \"Wait-Process -Id "
+                            + System.Diagnostics.Process.GetCurrentProcess().Id
+                            + " -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '"
+                            + path.Replace("'", "''")
+                            + "' -Force\"")
+                    {
+                        UseShellExecute = false,
+                        CreateNoWindow = true,
+                    })?.Dispose();
+                }
+
                 messages.Add(System.String.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     text.RemovedLog,
