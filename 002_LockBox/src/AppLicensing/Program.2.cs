@@ -147,8 +147,16 @@ internal static partial class CliProgram
 
     private static async Task<int> RunScheduleAsync(LockBox.CliScheduleCommand command, CancellationToken cancellationToken)
     {
-        // Any action other than ListTasks starts the scheduler, either once or in a loop according
-        // to RunOnce.
+        // Add stores a new task. Any other action than ListTasks starts the scheduler, either once
+        // or in a loop according to RunOnce.
+        if (command.Action == LockBox.CliScheduleAction.Add)
+        {
+            var tasksFilePath = GetTasksFilePath(command);
+            var password = GetTasksFilePassword(command);
+            ScheduledTasksFileService.Save(tasksFilePath, [.. LoadTasks(tasksFilePath, password), CreateScheduledTask(command)], password);
+            return 0;
+        }
+
         if (command.Action == LockBox.CliScheduleAction.ListTasks)
         {
             return ListScheduledTasks(command);
