@@ -8,7 +8,7 @@ public static class CryptoProfiles
     [
         CreateProfile("Stream/XChaCha20-Poly1305", "Stream (XChaCha20-Poly1305)", CryptoProfileKind.XChaCha20Poly1305, 32, LockBoxCrypto.XChaCha20Poly1305TagBytes, HashAlgorithmName.SHA512),
         CreateProfile("Stream/AES-Anubis-Twofish", "Stream (AES + Anubis + Twofish)", CryptoProfileKind.AesGcm, 96, LockBoxCrypto.AesGcmTagBytes, HashAlgorithmName.SHA512, LockBox.Licensing.LicenseEdition.Pro),
-        CreateProfile("StreamHigh/XChaCha20-Poly1305-512", "Stream High (XChaCha20-Poly1305 / 512-bit legacy)", CryptoProfileKind.Anubis512HmacSha512, LockBoxCrypto.Xchacha512CinemaKeyBytes, LockBoxCrypto.AnubisHmacSha512TagBytes, HashAlgorithmName.SHA512, LockBox.Licensing.LicenseEdition.Pro),
+        CreateProfile("StreamHigh/XChaCha20-Poly1305-512", "Stream High (XChaCha20-Poly1305 / 512-bit legacy)", CryptoProfileKind.Anubis512HmacSha512, LockBoxCrypto.XChaCha512KeyBytes, LockBoxCrypto.AnubisHmacSha512TagBytes, HashAlgorithmName.SHA512, LockBox.Licensing.LicenseEdition.Pro),
         CreateProfile("AES-GCM", "AES-GCM", CryptoProfileKind.AesGcm, 64, LockBoxCrypto.AesGcmTagBytes, HashAlgorithmName.SHA512),
         CreateProfile("AES-CBC", "AES-CBC", CryptoProfileKind.AesCbc, 64, LockBoxCrypto.AesCbcMacBytes, HashAlgorithmName.SHA512),
         CreateProfile("XChaCha20-Poly1305", "XChaCha20-Poly1305", CryptoProfileKind.XChaCha20Poly1305, 32, LockBoxCrypto.XChaCha20Poly1305TagBytes, HashAlgorithmName.SHA512),

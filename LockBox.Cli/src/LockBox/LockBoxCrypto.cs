@@ -26,7 +26,7 @@ public static class LockBoxCrypto
     public const int XChaCha20Poly1305TagBytes = 16;
     public const int AesCbcMacBytes = 64;
     public const int AnubisHmacSha512TagBytes = 64;
-    public const int Xchacha512CinemaKeyBytes = 64;
+    public const int XChaCha512KeyBytes = 64;
     public const int SaltBytes = 16;
     public const int PasswordKdfIterations = 210_000;
     public const int LayerKdfIterations = 100_000;
@@ -208,7 +208,7 @@ public static class LockBoxCrypto
             case CryptoProfileKind.AesCbc:
                 return (CipherUtilities.GetCipher("AES/CBC/PKCS7PADDING"), 32, 16);
             case CryptoProfileKind.Anubis512HmacSha512:
-                return (new BufferedBlockCipher(new SicBlockCipher(new ThreefishEngine(ThreefishEngine.BLOCKSIZE_512))), 64, 64);
+                return (new BufferedBlockCipher(new SicBlockCipher(new ThreefishEngine(ThreefishEngine.BLOCKSIZE_512))), XChaCha512KeyBytes, 64);
         }
 
         var name = profile.BlockCipherName!;
