@@ -16,9 +16,9 @@ internal static partial class Installation
             System.IO.Directory.CreateDirectory(
                 System.IO.Path.GetDirectoryName(executablePath)
                     ?? throw new System.InvalidOperationException("Cannot determine the install directory."));
-            CopyFile(sourceDirectory, "LockBox.exe", executablePath);
-            CopyFile(sourceDirectory, "LockBox.Cli.exe", LockBox.Installer.Core.InstallPaths.InstalledCliExecutablePath());
-            CopyFile(sourceDirectory, "LockBox.Installer.exe", LockBox.Installer.Core.InstallPaths.InstalledInstallerPath());
+            CopyFile(sourceDirectory, LockBox.Installer.Core.InstallPaths.AppExecutableName, executablePath);
+            CopyFile(sourceDirectory, LockBox.Installer.Core.InstallPaths.CliExecutableName, LockBox.Installer.Core.InstallPaths.InstalledCliExecutablePath());
+            CopyFile(sourceDirectory, LockBox.Installer.Core.InstallPaths.InstallerExecutableName, LockBox.Installer.Core.InstallPaths.InstalledInstallerPath());
             // The marker is written only after all three copies succeed, so a failed copy never
             // leaves a marker behind.
             WriteInstallMarker(LockBox.Installer.Core.InstallPaths.InstalledMarkerPath(), executablePath);
@@ -161,9 +161,9 @@ internal static partial class Installation
             messages);
     }
 
-    private static void CopyFile(string targetDirectory, string name, string destination)
+    private static void CopyFile(string sourceDirectory, string name, string destination)
     {
-        var source = System.IO.Path.Combine(targetDirectory, name);
+        var source = System.IO.Path.Combine(sourceDirectory, name);
         if (!System.IO.File.Exists(source))
         {
             throw new System.IO.FileNotFoundException(
@@ -227,40 +227,40 @@ internal static partial class Installation
                 [definition.ShortcutPath])
                 ?? throw new System.InvalidOperationException("Cannot create shortcut: " + definition.ShortcutPath);
 
-            var types = shortcut.GetType();
-            types.InvokeMember(
+            var shortcutType = shortcut.GetType();
+            shortcutType.InvokeMember(
                 "TargetPath",
                 System.Reflection.BindingFlags.SetProperty,
                 null,
                 shortcut,
                 [definition.TargetPath]);
-            types.InvokeMember(
+            shortcutType.InvokeMember(
                 "Arguments",
                 System.Reflection.BindingFlags.SetProperty,
                 null,
                 shortcut,
                 [definition.Arguments]);
-            types.InvokeMember(
+            shortcutType.InvokeMember(
                 "WorkingDirectory",
                 System.Reflection.BindingFlags.SetProperty,
                 null,
                 shortcut,
                 [definition.WorkingDirectory]);
-            types.InvokeMember(
+            shortcutType.InvokeMember(
                 "Description",
                 System.Reflection.BindingFlags.SetProperty,
                 null,
                 shortcut,
                 [definition.Description]);
             // ",0" selects the first icon resource in the target executable.
-            types.InvokeMember(
+            shortcutType.InvokeMember(
                 "IconLocation",
                 System.Reflection.BindingFlags.SetProperty,
                 null,
                 shortcut,
                 [definition.TargetPath + ",0"]);
             // Nothing reaches disk until Save is called.
-            types.InvokeMember(
+            shortcutType.InvokeMember(
                 "Save",
                 System.Reflection.BindingFlags.InvokeMethod,
                 null,
