@@ -5,7 +5,7 @@ public static partial class CliCommandLine
     /// <summary>
     /// Rejects an option that belongs to another schedule action than the one being parsed.
     /// </summary>
-    private static void RequireScheduleAddOption(CliScheduleAction action, string optionName, CliScheduleAction requiredAction)
+    private static void RequireScheduleActionOption(CliScheduleAction action, string optionName, CliScheduleAction requiredAction)
     {
         if (action != requiredAction)
         {

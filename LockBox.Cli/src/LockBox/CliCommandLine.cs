@@ -61,17 +61,17 @@ public static partial class CliCommandLine
         // Index of the first character after the leading run of digits, commas and dots. This run
         // is the amount and the rest is the unit, so "1.5 GB" splits into "1.5" and "GB" and
         // "10MB" splits into "10" and "MB".
-        var number = 0;
-        while (number < trimmed.Length && (char.IsDigit(trimmed[number]) || trimmed[number] is ',' or '.'))
+        var amountLength = 0;
+        while (amountLength < trimmed.Length && (char.IsDigit(trimmed[amountLength]) || trimmed[amountLength] is ',' or '.'))
         {
-            number++;
+            amountLength++;
         }
 
         // A value with no leading digit is kept whole as the amount with an empty unit, so decimal
         // parsing rejects it. A value like "-5" never reaches the negative check and fails here as
         // invalid.
-        var amountText = number == 0 ? trimmed : trimmed[..number];
-        var unitText = number == 0 ? string.Empty : trimmed[number..].Trim().ToUpperInvariant();
+        var amountText = amountLength == 0 ? trimmed : trimmed[..amountLength];
+        var unitText = amountLength == 0 ? string.Empty : trimmed[amountLength..].Trim().ToUpperInvariant();
         // Commas become dots before parsing, so "1,5G" equals "1.5G". A value with several
         // separators, such as "1,000", becomes "1.000", which is one, not a thousand.
         // NumberStyles.Number also allows leading or trailing whitespace and a sign on the amount
@@ -258,125 +258,125 @@ public static partial class CliCommandLine
                     // Options that belong only to the add action are rejected for the other
                     // actions. Because the action is read first, the check can run as each option
                     // appears.
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.TaskName = reader.RequireValue(arg);
                     break;
                 case "--every" or "--frequency":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.Frequency = ParseScheduleFrequency(reader.RequireValue(arg));
                     break;
                 case "--start" or "--start-at":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.StartAt = ParseScheduleDateTimeOffset(reader.RequireValue(arg));
                     break;
                 case "--source" or "-s":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.SourceFolderPath = reader.RequireValue(arg);
                     break;
                 case "--output" or "-o":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.OutputContainerPath = reader.RequireValue(arg);
                     break;
                 case "--master":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.MasterPassword = new CliSecretSource(CliSecretSourceKind.Direct, reader.RequireValue(arg));
                     break;
                 case "--master-env":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.MasterPassword = new CliSecretSource(CliSecretSourceKind.Env, reader.RequireValue(arg));
                     break;
                 case "--master-file":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.MasterPassword = new CliSecretSource(CliSecretSourceKind.File, reader.RequireValue(arg));
                     break;
                 case "--layer":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.Layers.Add(ParseAlgorithmAndKey(reader.RequireValue(arg), CliSecretSourceKind.Direct));
                     break;
                 case "--layer-env":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.Layers.Add(ParseAlgorithmAndKey(reader.RequireValue(arg), CliSecretSourceKind.Env));
                     break;
                 case "--layer-file":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.Layers.Add(ParseAlgorithmAndKey(reader.RequireValue(arg), CliSecretSourceKind.File));
                     break;
                 case "--algorithm" or "-a":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     algorithms.Add(reader.RequireValue(arg));
                     break;
                 case "-k" or "--key":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     keys.Add(new CliSecretSource(CliSecretSourceKind.Direct, reader.RequireValue(arg)));
                     break;
                 case "--key-env":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     keys.Add(new CliSecretSource(CliSecretSourceKind.Env, reader.RequireValue(arg)));
                     break;
                 case "--key-file":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     keys.Add(new CliSecretSource(CliSecretSourceKind.File, reader.RequireValue(arg)));
                     break;
                 case "--compress":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.CompressionEnabled = true;
                     break;
                 case "--no-compress":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.CompressionEnabled = false;
                     break;
                 case "--padding":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     // --padding accepts units through ParseSizeToBytes, while --padding-bytes
                     // takes a plain whole number of bytes. Whichever comes last wins.
                     command.PaddingBytes = ParseSizeToBytes(reader.RequireValue(arg));
                     break;
                 case "--padding-bytes":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.PaddingBytes = ParseNonNegativeLong(reader.RequireValue(arg), arg);
                     break;
                 case "--split" or "--split-size":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.SplitPartSizeBytes = ParseSizeToBytes(reader.RequireValue(arg));
                     break;
                 case "--split-bytes":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.SplitPartSizeBytes = ParseNonNegativeLong(reader.RequireValue(arg), arg);
                     break;
                 case "--no-split":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     // A split size of 0 stands for no split. Any of the three split options
                     // overrides an earlier one.
                     command.SplitPartSizeBytes = 0;
                     break;
                 case "--destruction-password" or "--destroy-password":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.DestructionPassword = new CliSecretSource(CliSecretSourceKind.Direct, reader.RequireValue(arg));
                     break;
                 case "--destroy-password-env" or "--destruction-password-env":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.DestructionPassword = new CliSecretSource(CliSecretSourceKind.Env, reader.RequireValue(arg));
                     break;
                 case "--destruction-password-file" or "--destroy-password-file":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.DestructionPassword = new CliSecretSource(CliSecretSourceKind.File, reader.RequireValue(arg));
                     break;
                 case "--delete-source-contents":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.DeleteSourceContentsAfterSuccess = true;
                     break;
                 case "--verify-after-create":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.VerifyAfterCreate = true;
                     break;
                 case "--keep-source-contents":
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Add);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Add);
                     command.DeleteSourceContentsAfterSuccess = false;
                     break;
                 case "--poll-seconds":
                     // --poll-seconds is checked against Run, not Add. This parser accepts it only
                     // for that action, so RunOnce does not take it.
-                    RequireScheduleAddOption(command.Action, arg, CliScheduleAction.Run);
+                    RequireScheduleActionOption(command.Action, arg, CliScheduleAction.Run);
                     command.PollSeconds = ParsePositiveInt(reader.RequireValue(arg), arg);
                     break;
                 case "--quiet":
