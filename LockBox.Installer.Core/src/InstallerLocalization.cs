@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LockBox.Installer.Core;
 
 public sealed record RegistryValuePlan(string SubKey, string Name, string Value);

@@ -1,8 +1,5 @@
 namespace LockBox;
 
-using System.Collections.Concurrent;
-using System.IO.Compression;
-
 internal static class CliProgram
 {
     /// <summary>

@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using AppLicensing;
-using ICSharpCode.SharpZipLib.Tar;
 
 namespace LockBox;
 

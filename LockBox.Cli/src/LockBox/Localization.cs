@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using LockBox.Licensing;
 namespace LockBox;
 
 public static partial class Localization
