@@ -381,9 +381,8 @@ Prefer --master-env, --master-file, --layer-env, --layer-file, --password-env, a
         var existing = LoadScheduleDefinitionsIfExists(tasksPath, filePassword);
         var definition = BuildScheduledTaskDefinition(command);
 
-        // The definition is passed through a throwaway scheduler instance, presumably to run its
-        // validation. The scheduler is disposed at once; the task is persisted only by the Save
-        // below.
+        // The definition is passed through a throwaway scheduler instance, which validates it. The
+        // scheduler is disposed at once; the task is persisted only by the Save below.
         using (var scheduler = new ContainerSchedulerService())
         {
             scheduler.AddTask(definition);

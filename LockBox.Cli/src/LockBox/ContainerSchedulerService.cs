@@ -270,14 +270,14 @@ public sealed partial class ContainerSchedulerService : IDisposable
     private static void EnsureTargetHasFreeSpace(CreateContainerRequest request, string tempRunPath)
     {
         var sourceBytes = EstimateFolderSize(request.SourceFolderPath);
-        var tempMargin = SaturatingAdd(sourceBytes, SafetyMarginBytes);
+        var tempBytes = SaturatingAdd(sourceBytes, SafetyMarginBytes);
         var targetBytes = SaturatingAdd(SaturatingAdd(sourceBytes, request.PaddingBytes), SafetyMarginBytes);
         if (request.SplitPartSizeBytes > 0L)
         {
             targetBytes = SaturatingAdd(targetBytes, sourceBytes);
         }
 
-        EnsureHasFreeSpace(tempRunPath, tempMargin, Localization.Translate("SchedulerDiskSpaceSourceCopy"));
+        EnsureHasFreeSpace(tempRunPath, tempBytes, Localization.Translate("SchedulerDiskSpaceSourceCopy"));
         EnsureHasFreeSpace(request.OutputContainerPath, targetBytes, Localization.Translate("SchedulerDiskSpaceContainerOutput"));
     }
 
