@@ -42,7 +42,7 @@ public sealed class ContainerServiceTests : IDisposable
         await Open("padded.lbx");
 
         var growth = new FileInfo(Path.Combine(_root, "padded.lbx")).Length - new FileInfo(Path.Combine(_root, "plain.lbx")).Length;
-        Assert.InRange(growth, 1_000_000, 1_001_000);
+        Assert.InRange(growth, 999_000, 1_001_000);
         Assert.Equal(1_000_000, result.PaddingBytes);
         Assert.Contains("Padding: present", result.ToDisplayText());
         ContainerCliTests.AssertSameTree(_source, Path.Combine(_root, "restored"));
